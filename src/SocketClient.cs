@@ -49,7 +49,7 @@ namespace MClient
 
         public SocketClient()
         {
-            remoteIP = "localhost";
+            remoteIP = "127.0.0.1";
             remotePort = "80";
             persistentConnection = false;
         }
