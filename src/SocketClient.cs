@@ -105,9 +105,8 @@ namespace MClient
                     //handle bug : some rubbish in buffer always,and cannot find terminator,we must clear it
                     if (iLastIndexOfSplitter < 0)
                     {
-                        // The decoded buffer is one char longer than the bytes read, so a '\0'
-                        // follows each chunk. Removing every NUL here keeps these from piling up
-                        // in the unterminated tail.
+                        // Removing every NUL here keeps stray ones from piling up in the
+                        // unterminated tail.
                         sbReceivedBuffer.Replace("\0", string.Empty);
                     }
                 }
@@ -266,12 +265,11 @@ namespace MClient
                 // A zero return means the peer closed the connection. That still falls through to
                 // another receive rather than a close.
                 int iRx  = theSockId.thisSocket.EndReceive (asyn);
-                // Sized one char larger than the bytes read, so the string ends in '\0'.
-                // SocketClient_RawTextReceived strips that NUL.
+                // Only the charLen chars decoded make up the string.
                 char[] chars = new char[iRx +  1];
                 System.Text.Decoder d = System.Text.Encoding.ASCII.GetDecoder();
                 int charLen = d.GetChars(theSockId.dataBuffer, 0, iRx, chars, 0);
-                System.String szData = new System.String(chars);
+                System.String szData = new System.String(chars, 0, charLen);
                 if (StatusChanged != null)
                     StatusChanged("RAW.:[" + szData + "]" );
                 AppendDataReceived(szData);
