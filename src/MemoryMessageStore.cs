@@ -36,8 +36,7 @@ namespace MClient
         /// <summary>
         /// Returns false when the position skips past the next expected one, e.g. position 5 when
         /// maxPosition is 3. In both cases the message is stored and maxPosition moves to the
-        /// position, even backwards. Adding a position that is already stored throws
-        /// ArgumentException.
+        /// position, even backwards. A position that is already stored has its text replaced.
         /// </summary>
         public bool setMessage(int position, String msg)
         {
@@ -45,13 +44,13 @@ namespace MClient
             {
                 if (position <= maxPosition + 1) //if this position is less than the next expected position then replace the item
                 {
-                    messageStorage.Add( position, msg);
+                    messageStorage[position] = msg;
                     maxPosition = position;
                     return true;
                 }
                 else
                 {
-                    messageStorage.Add(position , msg); //if this message is greater than the next expected position then we put it and set out position to this position
+                    messageStorage[position] = msg; //if this message is greater than the next expected position then we put it and set out position to this position
                     maxPosition = position;
                     return false;
                 }
