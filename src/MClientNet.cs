@@ -579,10 +579,12 @@ namespace MClient
             // later.
             isResendProcessing = false;
             callback.status("Disconnected");
+            callback.disconnected();
         }
 
         void mConnection_Connected()
         {
+            callback.connected();
             login();
         }
 
