@@ -262,9 +262,11 @@ namespace MClient
             try
             {
                 SocketPacket theSockId = (SocketPacket)asyn.AsyncState ;
-                // A zero return means the peer closed the connection. That still falls through to
-                // another receive rather than a close.
+                // A zero return means the peer closed the connection; it takes the same failure
+                // policy as a reset, and no further receive is posted.
                 int iRx  = theSockId.thisSocket.EndReceive (asyn);
+                if (iRx == 0)
+                    throw new SocketException((int)SocketError.ConnectionReset);
                 // Only the charLen chars decoded make up the string.
                 char[] chars = new char[iRx +  1];
                 System.Text.Decoder d = System.Text.Encoding.ASCII.GetDecoder();
