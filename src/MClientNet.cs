@@ -659,9 +659,9 @@ namespace MClient
             {
                 if (thrProcessResend.IsAlive)
                 {
-                    // Thread.Abort raises ThreadAbortException inside ResendProcess, which its
-                    // catch blocks report as status.
-                    thrProcessResend.Abort();
+                    // isResendProcessing is already false, so the loop ends within about two
+                    // seconds.
+                    thrProcessResend.Join();
                 }
                 thrProcessResend = null;
             }

@@ -281,19 +281,21 @@ namespace MClient
                 WaitForData();
 
             }
-            catch ( ObjectDisposedException odex)
+            catch ( ObjectDisposedException )
             {
+                // The client closed the socket itself, which is not a failure.
                 if (StatusChanged != null)
                     StatusChanged("\nOnDataReceived: Socket has been closed\n");
-
-                HandleException(odex);
             }
             catch(SocketException se)
             {
                 if (StatusChanged != null)
                     StatusChanged( se.Message );
 
-                HandleException(se);
+                // An aborted receive means the client closed the socket itself, which is not a
+                // failure either.
+                if (se.SocketErrorCode != SocketError.OperationAborted)
+                    HandleException(se);
             }
         }
 
@@ -320,14 +322,15 @@ namespace MClient
 
         /// <summary>
         /// Failure policy: a persistent client waits 1 s, then closes and reconnects on the calling
-        /// thread; otherwise it just closes.
+        /// thread, unless the client closed itself meanwhile; otherwise it just closes.
         /// </summary>
         public void HandleException(Exception e)
         {
             if(persistentConnection)
             {
                 Thread.Sleep( 1000 ) ;
-                this.Reconnect( );
+                if (m_clientSocket != null)
+                    this.Reconnect( );
             }
             else
             {
