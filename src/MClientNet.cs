@@ -139,6 +139,7 @@ namespace MClient
             {
                 MMessage m = inventoryQueue.Dequeue();
                 callback.messageReceived(m.id,m.message);
+                broadcastMessageStore.setMessage(m.id, m.message);
             }
             
             // The next type (order M, T, U, P) is requested after a 500 ms pause, and recovery is
@@ -362,9 +363,8 @@ namespace MClient
                                 //! 20150603 disp conflict with inventory
                                 if (isInventoryRecovery)
                                 {
-                                    // During inventory recovery, broadcasts are held and replayed
-                                    // by CheckOnComplete. They are not written to the store on
-                                    // this path.
+                                    // During inventory recovery, broadcasts are held, then
+                                    // replayed and stored by CheckOnComplete.
                                     inventoryQueue.Enqueue(m);
                                 }
                                 else

@@ -105,6 +105,7 @@ namespace MClient.Tests
             LoggedIn("bob", new Recording()).broadcast("live one");
             rec.Expect("messageReceived 2 live one");
             Sync(alice, "synced");
+            Assert.Equal("held one", store.getMessage(1));
             Assert.Equal("live one", store.getMessage(2));
         }
 
@@ -126,6 +127,8 @@ namespace MClient.Tests
             alice.InventoryRequest("S");
             rec.Expect("onInventoryComplete", 5);
 
+            // Writing 2 again sets the store's end back to 2, as if 3 and 4 had been lost.
+            store.setMessage(2, "two");
             bob.broadcast("five");
             rec.Expect("server R 3 5");
             rec.Expect("messageReceived 5 five", 2);
