@@ -259,18 +259,18 @@ namespace MClient
                                         {
                                             // Sequences 1..Length-1 are all delivered once the
                                             // expected index reaches Length.
+                                            CheckFromInventoryQueue();
                                             if (v_InventoryExpectedIndex >= v_InventoryKeyList.Length)
                                             {
                                                 CheckOnComplete();
                                             }
                                             else
                                             {
-                                                CheckFromInventoryQueue();
                                                 callback.status("Inventory End.:[" + ix.message + "].: but current index is: " + v_InventoryExpectedIndex + " < required: " + v_InventoryKeyList.Length);
                                                 // Re-requests only the gap: from the expected index
                                                 // up to the start of any contiguous run already
                                                 // queued at the top end.
-                                                InventoryRangeRequest(v_InventoryExpectedIndex, getSmallestInventoryQueuedSequence(v_InventoryKeyList.Length));
+                                                InventoryRangeRequest(v_InventoryExpectedIndex, getSmallestInventoryQueuedSequence(v_InventoryKeyList.Length - 1) + 1);
                                             }
                                         }
                                         else

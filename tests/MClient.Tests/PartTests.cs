@@ -93,6 +93,13 @@ namespace MClient.Tests
             rec.InOrder("onInventory 1 a A", "onInventory 2 b B", "onInventoryComplete");
             Assert.Equal(2, rec.Entries("onInventory ").Length);
             Assert.Equal("I 1 M", peer.ReadLine());
+
+            // 2 comes before 1, so the end finds them both and completes the type.
+            peer.Send("I OK 0\u0001M x y\n");
+            Assert.Equal("I 1 M x y", peer.ReadLine());
+            peer.Send("I OK 2\u0001y Y\nI OK 1\u0001x X\nI OK -1\u0001M\n");
+            Assert.Equal("I 1 T", peer.ReadLine());
+            Assert.Equal(new[] { "onInventory 1 a A", "onInventory 2 b B", "onInventory 1 x X", "onInventory 2 y Y" }, rec.Entries("onInventory "));
         }
     }
 }
