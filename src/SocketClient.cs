@@ -187,8 +187,8 @@ namespace MClient
                 if (StatusChanged != null)
                     StatusChanged( str );
 
-                // With a persistent connection, this sleeps and calls Connect again, which can
-                // land back here. Each failed attempt adds a nested call.
+                // With a persistent connection, this sleeps and queues Connect again on a pool
+                // thread, which can land back here. Failed attempts do not nest.
                 HandleException(se);
                 return false;
             }
@@ -321,7 +321,7 @@ namespace MClient
         }
 
         /// <summary>
-        /// Failure policy: a persistent client waits 1 s, then closes and reconnects on the calling
+        /// Failure policy: a persistent client waits 1 s, then closes and reconnects on a pool
         /// thread, unless the client closed itself meanwhile; otherwise it just closes.
         /// </summary>
         public void HandleException(Exception e)
@@ -330,7 +330,7 @@ namespace MClient
             {
                 Thread.Sleep( 1000 ) ;
                 if (m_clientSocket != null)
-                    this.Reconnect( );
+                    ThreadPool.QueueUserWorkItem(o => this.Reconnect( ));
             }
             else
             {

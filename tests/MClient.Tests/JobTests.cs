@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -193,16 +194,32 @@ namespace MClient.Tests
             Assert.Equal(-1, alice.WaitFor("loggedIn", 2, 2500));
         }
 
+        /// <summary>
+        /// Records the depth of the stack at each failed connect, to show whether retries nest.
+        /// </summary>
+        private class RetryDepths : Recording
+        {
+            public override void status(string message)
+            {
+                base.status(message);
+                if (message.Contains("Connection failed"))
+                    Add("depth " + new StackTrace().FrameCount);
+            }
+        }
+
         [Fact]
         public void ConnectionLossClosesAPlainClientAndAPersistentOneLogsInAgain()
         {
-            Recording persistentRec = new Recording();
+            Recording persistentRec = new RetryDepths();
             LoggedIn("alice", rec);
             MClientHandler bob = LoggedIn("bob", persistentRec, persistent: true);
 
             server.Stop();
             rec.Expect("disconnected");
             persistentRec.Expect("disconnected");
+            // Each retry while the server is down starts afresh, not inside the one before.
+            persistentRec.Expect("depth", 3);
+            Assert.Equal(persistentRec.Entries("depth")[1], persistentRec.Entries("depth")[2]);
             server = new Server(InventoryFile);
             server.Start(port);
             persistentRec.Expect("loggedIn", 2);
