@@ -23,13 +23,16 @@ namespace MClient
         /// </summary>
         public string getMessage(int position)
         {
-            if (position > maxPosition)
+            lock (messageStorage)
             {
-                return null;
-            }
-            else
-            {
-                return (String)messageStorage[position];
+                if (position > maxPosition)
+                {
+                    return null;
+                }
+                else
+                {
+                    return (String)messageStorage[position];
+                }
             }
         }
 
@@ -57,13 +60,13 @@ namespace MClient
             }
         }
 
-        /// <summary>
-        /// Runs without the lock used by the writers.
-        /// </summary>
         public bool cleanStorage()
         {
-            messageStorage.Clear();
-            maxPosition = 0;
+            lock (messageStorage)
+            {
+                messageStorage.Clear();
+                maxPosition = 0;
+            }
             return true;
         }
         
