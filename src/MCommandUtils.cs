@@ -26,8 +26,7 @@ namespace MClient
             String[] parts = msg.Split(new char[] { SOH }, 2);
             int position = Convert.ToInt32(parts[0]);
             String message = parts[1];
-            MMessage mclientMessage = new MMessage(position, message);
-            return mclientMessage;
+            return new MMessage(position, message);
         }
     }
 }

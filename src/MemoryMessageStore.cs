@@ -31,7 +31,7 @@ namespace MClient
                 }
                 else
                 {
-                    return (String)messageStorage[position];
+                    return messageStorage[position];
                 }
             }
         }
