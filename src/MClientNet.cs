@@ -188,9 +188,8 @@ namespace MClient
 
         private readonly IDictionary<int,String> inventoryQueued = new Dictionary<int, String>();
         
-        void mConnection_MessageReceived(string msgCome)
+        void mConnection_MessageReceived(string msg)
         {
-            String msg = msgCome;
             callback.status("Raw.:" + msg);
             if(String.IsNullOrEmpty(msg))
             {
@@ -213,7 +212,7 @@ namespace MClient
             try
             {
                 MCommand c = MCommand.getValue(cmd);
-                if ("OK".Equals(ack))
+                if (MCommand.MESSAGE_STATUS_OK.Equals(ack))
                 {
                     if (c.toInt() == MCommand.INVENTORY.toInt())
                     {
@@ -514,10 +513,9 @@ namespace MClient
                                 sendHeartbeat();
                             }
 
-                            String resendText = String.Empty;
                             // Dequeue throws on an empty queue; the catch below then sleeps one
                             // second, so an idle loop polls once a second.
-                            resendText = getResendRequest().Dequeue() as string;
+                            String resendText = getResendRequest().Dequeue() as string;
                             if (String.IsNullOrEmpty(resendText))
                             {
                                 Thread.Sleep(1000);
