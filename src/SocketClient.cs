@@ -74,13 +74,13 @@ namespace MClient
         {
             try
             {
-                int iLastIndexOfSplitter = sbReceivedBuffer.ToString().IndexOf(TEXTLINE_SPLITER);
-                while (iLastIndexOfSplitter >= 0)
+                int iIndexOfSplitter = sbReceivedBuffer.ToString().IndexOf(TEXTLINE_SPLITER);
+                while (iIndexOfSplitter >= 0)
                 {
                     //extract one line
-                    if (iLastIndexOfSplitter > 0)
+                    if (iIndexOfSplitter > 0)
                     {
-                        string sMsgLine = sbReceivedBuffer.ToString(0, iLastIndexOfSplitter);
+                        string sMsgLine = sbReceivedBuffer.ToString(0, iIndexOfSplitter);
                         string strMessage = sMsgLine.Trim('\r', '\n', '\0');
 
                         // Fire an event that a line has been read.
@@ -90,10 +90,8 @@ namespace MClient
                         // Only the text before the '\n' is removed, so the terminator becomes
                         // index 0 on the next pass. For "ab\ncd", "ab" is raised, the buffer
                         // becomes "\ncd", and then "cd" remains.
-                        int iStart = iLastIndexOfSplitter;
-
                         //remvoe this string from buffer.
-                        sbReceivedBuffer.Remove(0, iStart);
+                        sbReceivedBuffer.Remove(0, iIndexOfSplitter);
                     }
                     else
                     {
@@ -101,9 +99,9 @@ namespace MClient
                     }
 
                     //continue,find next terminator.
-                    iLastIndexOfSplitter = sbReceivedBuffer.ToString().IndexOf(TEXTLINE_SPLITER);
+                    iIndexOfSplitter = sbReceivedBuffer.ToString().IndexOf(TEXTLINE_SPLITER);
                     //handle bug : some rubbish in buffer always,and cannot find terminator,we must clear it
-                    if (iLastIndexOfSplitter < 0)
+                    if (iIndexOfSplitter < 0)
                     {
                         // Removing every NUL here keeps stray ones from piling up in the
                         // unterminated tail.
