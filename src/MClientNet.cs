@@ -22,13 +22,13 @@ namespace MClient
         void HandleException(Exception e);
     }
 
-    public interface IMessageStore<K,V>
+    public interface IMessageStore<TMessage,TPosition>
     {
-        K getMessage(V position);
-        bool setMessage(V position, K msg);
+        TMessage getMessage(TPosition position);
+        bool setMessage(TPosition position, TMessage msg);
         bool cleanStorage();
-        V getNextPosition();
-        V addMessage(K msg);
+        TPosition getNextPosition();
+        TPosition addMessage(TMessage msg);
     }
 
     public interface MClientCallback
