@@ -301,14 +301,12 @@ namespace MClient
         {
             string strHostName = Dns.GetHostName();
             IPAddress [] addr = Dns.GetHostAddresses(strHostName);
-            string strIP = "";
             foreach(IPAddress item in addr)
             {
-                strIP = item.ToString();
                 // Returns the first address reported for the host, or "" when there are none.
-                return strIP;
+                return item.ToString();
             }
-            return strIP;
+            return "";
         }
 
 
